@@ -50,7 +50,7 @@ internal class Launcher
             Directory.CreateDirectory(executionRoot, directorySecurity);
             string temporaryScript = Path.Combine(executionRoot, "PC-Setup.ps1");
 
-            const string expectedHash = "E43770A892F6161FC1B5EDAA0B7AE9AC7AF589756E16091915FC7D579A6252ED";
+            const string expectedHash = "5553207DB48F999544238FD5DE4B02710B44648B9D0FA2E9AF2CA31A02716108";
             using (Stream scriptStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SetupScript"))
             {
                 if (scriptStream == null) { throw new InvalidOperationException("Embedded setup script is missing."); }
