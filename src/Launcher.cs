@@ -16,6 +16,7 @@ internal class Launcher
     {
         // Stays 1 when any step throws, so a failed launch never reports success.
         int exitCode = 1;
+        string executionRoot = null;
         try
         {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
@@ -29,7 +30,7 @@ internal class Launcher
 
             // A fresh GUID per run means the folder never already exists, so no earlier folder or
             // file with looser rights can be reused.
-            string executionRoot = Path.Combine(
+            executionRoot = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "PCSetup-EXE-" + Guid.NewGuid().ToString("N"));
             DirectorySecurity directorySecurity = new DirectorySecurity();
@@ -103,6 +104,11 @@ internal class Launcher
         catch (Exception error)
         {
             Console.Error.WriteLine("SETUP LAUNCH FAILED: " + error.Message);
+        }
+        finally
+        {
+            // The per-run folder and the script in it are removed whether setup succeeded, failed or threw.
+            if (executionRoot != null && Directory.Exists(executionRoot)) { Directory.Delete(executionRoot, true); }
         }
 
         // Skips the pause when input is redirected, where ReadLine would not wait for a person.

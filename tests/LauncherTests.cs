@@ -47,7 +47,6 @@ public class LauncherTests
         Assert.Contains("Setup completed.", output);
         string script = output.Split('\n').Single(line => line.StartsWith("Verified script: ")).Substring(17).Trim();
         Assert.Contains("PC-Setup.ps1 running as pcadmin in " + Path.GetDirectoryName(script), output);
-        Assert.Equal(Script, File.ReadAllBytes(script));
     }
 
     [Fact]
@@ -77,16 +76,18 @@ public class LauncherTests
     }
 
     [Fact]
-    public void PowerShellExitCodeIsPassedOn()
+    public void PowerShellGetsVerifiedScriptAndExitCodeIsPassedOn()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         string pwsh = Path.Combine(folder, "pwsh");
-        File.WriteAllText(pwsh, "#!/bin/sh\nexit 7\n");
+        // Keeps a copy of the -File script, as the launcher removes its folder after the run.
+        File.WriteAllText(pwsh, $"#!/bin/sh\ncp \"$6\" {folder}/script\nexit 7\n");
         File.SetUnixFileMode(pwsh, UnixFileMode.UserRead | UnixFileMode.UserExecute);
 
         var (code, output, _) = Run(administrator: true, pwshFolder: folder);
 
         Assert.Equal(7, code);
         Assert.Contains("Setup canceled or failed. Exit code: 7.", output);
+        Assert.Equal(Script, File.ReadAllBytes(Path.Combine(folder, "script")));
     }
 }
