@@ -108,7 +108,7 @@ internal class Launcher
         finally
         {
             // The per-run folder and the script in it are removed whether setup succeeded, failed or threw.
-            if (executionRoot != null && Directory.Exists(executionRoot)) { Directory.Delete(executionRoot, true); }
+            if (Directory.Exists(executionRoot)) { Directory.Delete(executionRoot, true); }
         }
 
         // Skips the pause when input is redirected, where ReadLine would not wait for a person.
