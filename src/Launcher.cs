@@ -112,10 +112,10 @@ internal class Launcher
         }
 
         // Skips the pause when input is redirected, where ReadLine would not wait for a person.
-        if (!System.Console.IsInputRedirected)
+        if (!Console.IsInputRedirected)
         {
             Console.WriteLine("Press Enter to close this window.");
-            System.Console.ReadLine();
+            Console.ReadLine();
         }
 
         return exitCode;
